@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -16,6 +17,11 @@ namespace LyncAdapter
         private unsafe LyncListener* m_Listener;
 
         private Availability m_Availability;
+
+        public LyncBridgePrivate()
+        {
+            m_LyncProxy = new LyncWrapper.LyncProxy();
+        }
 
         private void ReleaseManaged()
         {
@@ -98,7 +104,58 @@ namespace LyncAdapter
 
         public void SetLoggingLevel(enMessageType level)
         {
-            m_LyncProxy.LoggingLevelSet(level);
+            m_LyncProxy.LoggingLevelSet((MessageType)level);
+        }
+
+        public unsafe void LyncConnected(bool connected)
+        {
+            if (m_Listener != null)
+            {
+                (*m_Listener).LyncConnected(connected);
+            }
+        }
+
+        public unsafe void PresenceChanged(Availability presenceState)
+        {
+            m_Availability = presenceState;
+            if (m_Listener != null)
+            {
+                (*m_Listener).PresenceChanged(presenceState);
+            }
+        }
+
+        public unsafe void ContactFound(MParticipant participant)
+        {
+            if (m_Listener != null)
+            {
+                (*m_Listener).ContactFound(participant);
+            }
+        }
+
+        public void Message(string origin, string text, MessageType type)
+        {
+            Message(origin + ": " + text, (enMessageType)type);
+        }
+
+        public unsafe void LyncComException(bool exception)
+        {
+            if (m_Listener != null)
+            {
+                (*m_Listener).LyncComException(exception);
+            }
+        }
+
+        private unsafe void Message(string text, enMessageType type)
+        {
+            if (m_Listener != null)
+            {
+                (*m_Listener).Message(text, type);
+            }
+        }
+
+        private unsafe Dictionary<string, string> convertMapToDictionary(std.gj* map)
+        {
+            return new Dictionary<string, string>(*map);
         }
 
         private void ReleaseUnmanaged()

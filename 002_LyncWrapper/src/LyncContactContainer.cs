@@ -4,7 +4,6 @@ namespace LyncWrapper
     using System.Collections.Generic;
     using System.Linq;
     using Microsoft.Lync.Model;
-    using Microsoft.Lync.Model.Conversation;
     using Microsoft.Lync.Model.Group;
 
     /// <summary>

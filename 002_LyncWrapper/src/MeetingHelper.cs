@@ -6,7 +6,7 @@ namespace LyncWrapper
         public Availability LyncSide { get; set; }
 
          // the presence state on the other client before the meeting
-        public Availability MelmefenSide { get; set; }
+        public Availability BtbcSide { get; set; }
 
         // the presence state on Lync side before the meeting, it is a copy.
         public Availability LyncBeforeMeeting { get; set; }
@@ -31,7 +31,7 @@ namespace LyncWrapper
             LyncSide = Availability.Invalid;
             LyncBeforeMeeting = Availability.Invalid;
             LyncBeforeCall = Availability.Invalid;
-            MelmefenSide = Availability.Invalid;
+            BtbcSide = Availability.Invalid;
             ProbablyHasMeeting = false;
             DefinitelyHasMeeting = false;
             Direction = PresenceChangeDirection.Invalid;
