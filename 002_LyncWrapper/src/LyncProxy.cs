@@ -57,6 +57,8 @@ namespace LyncWrapper
         /// </summary>
         private bool _isDisposing;
 
+        private Thread _watchLyncThread;
+
         private LyncProcessCheckerThread _pobs;
         private Thread _processWorker;
 
@@ -94,6 +96,8 @@ namespace LyncWrapper
             // NullReferenceException.
             if (disposing)
             {
+                // The watcher uses the event until it stops, so it is disposed only after that.
+                _watchLyncThread.Join();
                 // Dispose AutoResetEvent
                 _mainSignal.Dispose();
             }
@@ -121,8 +125,8 @@ namespace LyncWrapper
             // go to a logger without a listener.
             LyncLogger.logMessage("Main thread: " + Thread.CurrentThread.ManagedThreadId, MessageType.MESSAGE_TRACE);
             // Lauching lync watcher
-              Thread watchLyncThread = new Thread(lyncWatchProcess);
-              watchLyncThread.Start();
+              _watchLyncThread = new Thread(lyncWatchProcess);
+              _watchLyncThread.Start();
             // _isDisposing is reset after the watcher starts, so a watcher from a restart may
             // briefly see true left over from an earlier UnInitialize.
             _isDisposing = false;
