@@ -66,6 +66,7 @@ namespace LyncWrapper
         private bool _lyncApiConnectionState;
         private Availability _duringLoginPresence;
         private static SubMenuHandler _subMenuHandler;
+        private static readonly object _subMenuHandlerLock = new object();
         private const int  _major = 22;
         private const int  _minor = 1;
         private const int  _build = 0;
@@ -349,14 +350,19 @@ namespace LyncWrapper
                     try
                     {
                         // The submenu handler is static and shared by all proxies; it is created
-                        // once and only gets a new PID and container afterwards.
-                        if (_subMenuHandler == null)
+                        // once and only gets a new PID and container afterwards. Creating it takes
+                        // seconds and starting it creates the submenu once, so a connection
+                        // reported meanwhile waits for both.
+                        lock (_subMenuHandlerLock)
                         {
-                            _subMenuHandler = new SubMenuHandler();
+                            if (_subMenuHandler == null)
+                            {
+                                _subMenuHandler = new SubMenuHandler();
+                            }
+
+                            _subMenuHandler.setLyncPID(LyncProcessHelper.getLyncPidIfRunning());
+                            _subMenuHandler.startSubmenuHandler(_contactContainer, this);
                         }
-                        
-                        _subMenuHandler.setLyncPID(LyncProcessHelper.getLyncPidIfRunning());
-                        _subMenuHandler.startSubmenuHandler(_contactContainer, this);
                     }
                     catch (Exception _e)
                     {
