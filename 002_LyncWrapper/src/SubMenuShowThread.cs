@@ -32,8 +32,8 @@ namespace LyncWrapper
             {
                 if (m_menu != null)
                 {
-                    // Stop the dispatcher that's handling this thread. This kills the whole thing
-                    m_menu.BeginInvoke(new Action(() => System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeShutdown()));
+                    // Stop the message loop that's handling this thread. This kills the whole thing
+                    m_menu.BeginInvoke(new Action(() => System.Windows.Forms.Application.ExitThread()));
                     m_menu.Close();
                     m_menu.Dispose();
                     // Cleared so a second stopThread call does nothing.
@@ -54,8 +54,9 @@ namespace LyncWrapper
             m_menu.Show();
             m_menu.hideMenu();
 
-            // keeps the thread running 
-            System.Windows.Threading.Dispatcher.Run();
+            // keeps the thread running: the Windows Forms message loop, which also runs the calls
+            // passed on to the menu
+            System.Windows.Forms.Application.Run();
         }
     }
 }
