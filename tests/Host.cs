@@ -150,20 +150,32 @@ namespace LyncTests
         }
 
         /// <summary>
+        /// Whether the condition holds within the time given, asked every 50 ms.
+        /// </summary>
+        private static bool within(int milliseconds, Func<bool> condition)
+        {
+            for (int i = 0; i < milliseconds / 50; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>
         /// The submenu window, once its thread has shown it for the first time.
         /// </summary>
         public static Form SubMenu()
         {
-            for (int i = 0; i < 200; i++)
+            Form menu = null;
+            if (!within(10000, () => (menu = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is LyncSubMenu && f.IsHandleCreated)) != null))
             {
-                Form menu = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is LyncSubMenu && f.IsHandleCreated);
-                if (menu != null)
-                {
-                    return menu;
-                }
-                Thread.Sleep(50);
+                throw new TimeoutException("The submenu was not created.");
             }
-            throw new TimeoutException("The submenu was not created.");
+            return menu;
         }
 
         /// <summary>
@@ -173,31 +185,15 @@ namespace LyncTests
         public static List<string> SubMenuLines(string line, int milliseconds)
         {
             Form menu = SubMenu();
-            for (int i = 0; i < milliseconds / 50; i++)
-            {
-                List<string> lines = (List<string>)menu.Invoke(new Func<List<string>>(() =>
-                    menu.Visible ? menu.Controls[0].Controls.Cast<Control>().Select(c => c.Text).ToList() : new List<string>()));
-                if (lines.Contains(line))
-                {
-                    return lines;
-                }
-                Thread.Sleep(50);
-            }
-            return new List<string>();
+            List<string> lines = new List<string>();
+            Func<List<string>> shown = () => menu.Visible ? menu.Controls[0].Controls.Cast<Control>().Select(c => c.Text).ToList() : new List<string>();
+            return within(milliseconds, () => (lines = (List<string>)menu.Invoke(shown)).Contains(line)) ? lines : new List<string>();
         }
 
         public static bool SubMenuHides()
         {
             Form menu = SubMenu();
-            for (int i = 0; i < 200; i++)
-            {
-                if (!(bool)menu.Invoke(new Func<bool>(() => menu.Visible)))
-                {
-                    return true;
-                }
-                Thread.Sleep(50);
-            }
-            return false;
+            return within(10000, () => !(bool)menu.Invoke(new Func<bool>(() => menu.Visible)));
         }
 
         public static void ClickSubMenuLine(string line)

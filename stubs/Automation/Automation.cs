@@ -189,11 +189,6 @@ namespace System.Windows.Automation
             set { m_Information.ControlType = value; }
         }
 
-        internal string Name
-        {
-            set { m_Information.Name = value; }
-        }
-
         internal AutomationElement Parent
         {
             get { return m_Parent; }

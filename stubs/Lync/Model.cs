@@ -175,8 +175,6 @@ namespace Microsoft.Lync.Model
     /// </summary>
     public class LyncClient
     {
-        private static LyncClient s_Client;
-
         private readonly Process m_Process;
         private ClientState m_State = ClientState.SignedIn;
 
@@ -187,11 +185,10 @@ namespace Microsoft.Lync.Model
             ContactManager = new ContactManager();
         }
 
-        internal static LyncClient Running
-        {
-            get { return s_Client; }
-            set { s_Client = value; }
-        }
+        /// <summary>
+        /// The client of the `lync` process started last.
+        /// </summary>
+        internal static LyncClient Running { get; set; }
 
         internal Process Process
         {
@@ -200,7 +197,7 @@ namespace Microsoft.Lync.Model
 
         public static LyncClient GetClient(bool sideBySide)
         {
-            LyncClient client = s_Client;
+            LyncClient client = Running;
             if (client == null || client.m_Process.HasExited)
             {
                 throw new ClientNotFoundException();
@@ -363,34 +360,22 @@ namespace Microsoft.Lync.Model
         }
     }
 
+    /// <summary>
+    /// The stand-in keeps every contact's information current, so a subscription has nothing to
+    /// refresh.
+    /// </summary>
     public class ContactSubscription
     {
-        private readonly List<Contact> m_Contacts = new List<Contact>();
-        private ContactInformationType[] m_InformationTypes = new ContactInformationType[0];
-
         public void AddContact(Contact contact)
         {
-            lock (m_Contacts)
-            {
-                if (!m_Contacts.Contains(contact))
-                {
-                    m_Contacts.Add(contact);
-                }
-            }
         }
 
         public void Subscribe(ContactSubscriptionRefreshRate refreshRate, IEnumerable<ContactInformationType> informationTypes)
         {
-            m_InformationTypes = informationTypes.ToArray();
         }
 
         public void Unsubscribe()
         {
-            lock (m_Contacts)
-            {
-                m_Contacts.Clear();
-                m_InformationTypes = new ContactInformationType[0];
-            }
         }
     }
 
