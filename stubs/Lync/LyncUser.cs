@@ -87,8 +87,8 @@ namespace Stubs
 
         private static LyncClient client()
         {
-            LyncClient running = LyncClient.Running;
-            if (running == null || running.Process.HasExited)
+            LyncClient running = LyncClient.runningClient();
+            if (running == null)
             {
                 throw new InvalidOperationException("Lync is not running.");
             }
@@ -101,7 +101,7 @@ namespace Stubs
         /// </summary>
         private static void start()
         {
-            if (LyncClient.Running != null && !LyncClient.Running.Process.HasExited)
+            if (LyncClient.runningClient() != null)
             {
                 throw new InvalidOperationException("Lync is running already.");
             }

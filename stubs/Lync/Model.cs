@@ -195,10 +195,19 @@ namespace Microsoft.Lync.Model
             get { return m_Process; }
         }
 
-        public static LyncClient GetClient(bool sideBySide)
+        /// <summary>
+        /// The client started last while its process runs, otherwise null.
+        /// </summary>
+        internal static LyncClient runningClient()
         {
             LyncClient client = Running;
-            if (client == null || client.m_Process.HasExited)
+            return client != null && !client.m_Process.HasExited ? client : null;
+        }
+
+        public static LyncClient GetClient(bool sideBySide)
+        {
+            LyncClient client = runningClient();
+            if (client == null)
             {
                 throw new ClientNotFoundException();
             }
