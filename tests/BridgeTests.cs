@@ -39,6 +39,17 @@ namespace LyncTests
                 host.Lync("presence DoNotDisturb");
                 host.Expect("PresenceChanged DoNotDisturb");
                 Assert.Equal(Availability.DoNotDisturb, host.Bridge.GetPresence());
+
+                // After a sign-out and sign-in a change still reaches the host once.
+                host.Lync("signout");
+                host.Expect("LyncConnected False");
+                host.Lync("signin");
+                host.Expect("LyncConnected True");
+                host.Lync("presence Away");
+                host.Expect("PresenceChanged Away");
+                host.Lync("presence Busy");
+                host.Expect("PresenceChanged Busy");
+                Assert.Equal(1, host.Told("PresenceChanged Away"));
             }
         }
 
@@ -54,6 +65,17 @@ namespace LyncTests
                 host.Expect("PresenceChanged InCall");
                 host.Bridge.ClearAutomatedPresence(Availability.InCall, false);
                 host.Expect("PresenceChanged Away");
+
+                // A clear made right after the set runs after it.
+                for (int i = 0; i < 5; i++)
+                {
+                    host.Bridge.SetPresence(Availability.InCall);
+                    host.Bridge.ClearAutomatedPresence(Availability.InCall, false);
+                    host.Expect("PresenceChanged InCall");
+                    host.Expect("PresenceChanged Away");
+                }
+                Assert.Equal(Availability.Away, host.Bridge.GetPresence());
+
                 host.Bridge.SetPresence(Availability.InCall);
                 host.Expect("PresenceChanged InCall");
                 host.Bridge.ClearAutomatedPresence(Availability.InCall, true);

@@ -129,6 +129,17 @@ namespace LyncTests
         }
 
         /// <summary>
+        /// How many of the lines told so far are the line given.
+        /// </summary>
+        public int Told(string line)
+        {
+            lock (m_Told)
+            {
+                return m_Told.Count(l => l == line);
+            }
+        }
+
+        /// <summary>
         /// Whether any line told so far, or within the time given, matches.
         /// </summary>
         public bool Saw(Func<string, bool> match, int milliseconds)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Globalization;
 using Microsoft.Lync.Model;
 
@@ -67,6 +68,11 @@ namespace LyncWrapper
         private Availability _duringLoginPresence;
         private static SubMenuHandler _subMenuHandler;
         private static readonly object _subMenuHandlerLock = new object();
+        /// <summary>
+        /// The presence work queued last; what is queued next runs after it.
+        /// </summary>
+        private Task _presenceQueue = Task.FromResult(0);
+        private readonly object _presenceQueueLock = new object();
         private const int  _major = 22;
         private const int  _minor = 1;
         private const int  _build = 0;
@@ -176,10 +182,10 @@ namespace LyncWrapper
         {
             LyncLogger.logMessage("Setting presence to " + newPresenceState, MessageType.MESSAGE_TRACE);
 
-            // Setting runs on a pool thread and the caller never waits; failures are only logged
-            // inside setPresence.
+            // Setting runs on a pool thread, after the requests made before it, and the caller never
+            // waits; failures are only logged inside setPresence.
             PresenceStateHandle handle = new PresenceStateHandle(setPresence);
-            handle.BeginInvoke(newPresenceState, null, null);
+            queueInOrder(handle, newPresenceState);
         }
 
         /// <summary>
@@ -197,7 +203,19 @@ namespace LyncWrapper
                 newPresenceState = Availability.None;
 
             PresenceStateHandle handle = new PresenceStateHandle(clearPresence);
-            handle.BeginInvoke(newPresenceState, null, null);
+            queueInOrder(handle, newPresenceState);
+        }
+
+        /// <summary>
+        /// Runs the handle on a pool thread after all queued before it: set and clear share the
+        /// saved rollback presences, and the changes they cause reach the host in the order made.
+        /// </summary>
+        private void queueInOrder(PresenceStateHandle handle, Availability presenceState)
+        {
+            lock (_presenceQueueLock)
+            {
+                _presenceQueue = _presenceQueue.ContinueWith(previous => handle(presenceState));
+            }
         }
 
         /// <summary>
@@ -527,10 +545,7 @@ namespace LyncWrapper
                     MessageType.MESSAGE_DEBUG);
 
                 LyncLogger.logMessage("Setting Lync client presence[" + presenceState + "]", MessageType.MESSAGE_INFO);
-                _lyncClient.Self.BeginPublishContactInformation(changes, (result) =>
-                {
-                    _lyncClient.Self.EndPublishContactInformation(result);
-                }, "Update my status");
+                _lyncClient.Self.BeginPublishContactInformation(changes, publishCompleted, "Update my status");
             }
             catch (Exception ex)
             {
@@ -614,14 +629,26 @@ namespace LyncWrapper
                     _ongoingMeeting.LyncSide, _ongoingMeeting.BtbcSide, _ongoingMeeting.LyncBeforeMeeting, _ongoingMeeting.LyncBeforeCall,
                     _ongoingMeeting.DefinitelyHasMeeting, _ongoingMeeting.ProbablyHasMeeting, newPresence, _ongoingMeeting.Direction),
                     MessageType.MESSAGE_DEBUG);
-                _lyncClient.Self.BeginPublishContactInformation(changes, (result) =>
-                {
-                    _lyncClient.Self.EndPublishContactInformation(result);
-                }, "Update my status");
+                _lyncClient.Self.BeginPublishContactInformation(changes, publishCompleted, "Update my status");
             }
             catch (Exception ex)
             {
                 LyncLogger.logMessage("Exception while clearing presence: " + ex.Message, MessageType.MESSAGE_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// Runs on the SDK's thread when a publish completes; a publish that failed is logged there.
+        /// </summary>
+        private void publishCompleted(IAsyncResult result)
+        {
+            try
+            {
+                _lyncClient.Self.EndPublishContactInformation(result);
+            }
+            catch (Exception ex)
+            {
+                LyncLogger.logMessage("Exception while publishing presence: " + ex.Message, MessageType.MESSAGE_ERROR);
             }
         }
 
@@ -816,12 +843,13 @@ namespace LyncWrapper
                         break;
                     case ClientState.SigningIn:
                         break;
-                    // Self presence is subscribed again on every sign-in, on top of the
-                    // subscription made when the client was first found, and the connection is
-                    // reported.
+                    // Self presence is subscribed again on every sign-in, in place of the
+                    // subscription made when the client was found or at an earlier sign-in, and
+                    // the connection is reported.
                     case ClientState.SignedIn:
                         try
                         {
+                            _lyncClient.Self.Contact.ContactInformationChanged -= new EventHandler<ContactInformationChangedEventArgs>(_LyncClient_ContactInformationChanged);
                             _lyncClient.Self.Contact.ContactInformationChanged += new EventHandler<ContactInformationChangedEventArgs>(_LyncClient_ContactInformationChanged);
                             LyncLogger.logMessage("Signed in, connected self presence", MessageType.MESSAGE_DEBUG);
 
@@ -969,10 +997,10 @@ namespace LyncWrapper
 
                         LyncLogger.logMessage("Delivering Lync client presence[" + ca + "][" + activityId + "] is " + ja, MessageType.MESSAGE_INFO);
 
-                        // The listener is called on a thread-pool thread, so the Lync event thread
-                        // is not blocked by the upper layer.
+                        // The listener is called on a thread-pool thread, in the order of the
+                        // changes, so the Lync event thread is not blocked by the upper layer.
                         PresenceStateHandle handle = new PresenceStateHandle(presenceChanged);
-                        handle.BeginInvoke(ja, null, null);
+                        queueInOrder(handle, ja);
                     }
                 }
             }
