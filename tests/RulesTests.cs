@@ -52,11 +52,16 @@ namespace LyncTests
             LyncUser.Run("start");
             try
             {
+                // Team is there before the cache, Friends comes after it.
+                LyncUser.Run("contact add group=Team|name=Bo Berg|uri=sip:bo@example.com|WorkPhone=tel:+358202");
                 LyncContactContainer cache = new LyncContactContainer();
                 cache.initialize(LyncClient.GetClient(false).ContactManager);
+                Assert.Single(cache.getContactsForGivenDisplayName("Bo Berg"));
 
                 LyncUser.Run("contact add group=Team|name=Ann Lee|uri=sip:ann@example.com|WorkPhone=tel:+358101");
                 Assert.Equal("sip:ann@example.com", cache.getContactsForGivenDisplayName("Ann Lee").Single().getUri());
+                LyncUser.Run("contact remove group=Team|uri=sip:bo@example.com");
+                Assert.Empty(cache.getContactsForGivenDisplayName("Bo Berg"));
 
                 LyncUser.Run("contact rename uri=sip:ann@example.com|name=Ann Berg");
                 Assert.Empty(cache.getContactsForGivenDisplayName("Ann Lee"));

@@ -80,8 +80,8 @@ namespace LyncWrapper
         }
 
         /// <summary>
-        /// The maps are cleared under the lock, but the groups are re-added outside it, so a reader
-        /// can briefly see a partly filled cache.
+        /// The maps are cleared and the groups re-added under the lock, so a reader never sees a
+        /// partly filled cache.
         /// </summary>
         private void refreshCache()
         {
@@ -89,10 +89,10 @@ namespace LyncWrapper
             {
                 m_dispNameToUrisMap.Clear();
                 m_uriToContactMap.Clear();
-            }
-            foreach (Group group in m_contactMgr.Groups)
-            {
-                addContactsFromGroup(group);
+                foreach (Group group in m_contactMgr.Groups)
+                {
+                    addContactsFromGroup(group);
+                }
             }
         }
 
@@ -113,9 +113,18 @@ namespace LyncWrapper
                     // The subscription has to exist before refreshCache, because addContactToCache
                     // adds each contact to it.
                     m_ContactSubscription = m_contactMgr.CreateSubscription();
-                    // Only groups added after this point get ContactAdded and ContactRemoved
-                    // handlers; groups present now are loaded once by refreshCache.
+                    // Groups added after this point get ContactAdded and ContactRemoved handlers
+                    // in ContactManager_GroupAdded, groups present now here; the handlers are
+                    // removed first, so a group is not handled twice when the client signs in
+                    // again.
                     m_contactMgr.GroupAdded += new EventHandler<GroupCollectionChangedEventArgs>(ContactManager_GroupAdded);
+                    foreach (Group group in m_contactMgr.Groups)
+                    {
+                        group.ContactAdded -= new EventHandler<GroupMemberChangedEventArgs>(Group_ContactAdded);
+                        group.ContactAdded += new EventHandler<GroupMemberChangedEventArgs>(Group_ContactAdded);
+                        group.ContactRemoved -= new EventHandler<GroupMemberChangedEventArgs>(Group_ContactRemoved);
+                        group.ContactRemoved += new EventHandler<GroupMemberChangedEventArgs>(Group_ContactRemoved);
+                    }
                     refreshCache();
                     m_ContactSubscription.Subscribe(ContactSubscriptionRefreshRate.High, m_ContactInformationTypes);
                     LyncLogger.logMessage("Total number of contacts in the container is : " + m_uriToContactMap.Count, MessageType.MESSAGE_INFO);
@@ -201,10 +210,13 @@ namespace LyncWrapper
                         String displayName = m_uriToContactMap[contactUri].getDisplayName();
                         if (m_dispNameToUrisMap.ContainsKey(displayName))
                         {
-                            // An emptied URI list is left under its display name, so
-                            // hasGiveDisplayName can still return true for a name with no
-                            // contacts.
+                            // An emptied URI list is dropped with its display name, so
+                            // hasGiveDisplayName returns false for a name with no contacts.
                             m_dispNameToUrisMap[displayName].Remove(contactUri);
+                            if (m_dispNameToUrisMap[displayName].Count == 0)
+                            {
+                                m_dispNameToUrisMap.Remove(displayName);
+                            }
                         }
                         m_uriToContactMap.Remove(contactUri);
                     }
@@ -347,8 +359,7 @@ namespace LyncWrapper
         {
             foreach (KeyValuePair<string, List<string>> entry in m_dispNameToUrisMap)
             {
-                // entry.Value is a List, so this logs the type name of the list, not the URIs.
-                LyncLogger.logMessage("Cache vals: " + entry.Key + " Uri: " + entry.Value, MessageType.MESSAGE_TRACE);
+                LyncLogger.logMessage("Cache vals: " + entry.Key + " Uri: " + String.Join(", ", entry.Value), MessageType.MESSAGE_TRACE);
             }
         }
 
@@ -363,6 +374,7 @@ namespace LyncWrapper
                 if (data.Contact.CustomGroups.Count == 0)
                 {
                     data.Contact.ContactInformationChanged -= new EventHandler<ContactInformationChangedEventArgs>(Contact_ContactInformationChanged);
+                    data.Contact.UriChanged -= new EventHandler<UriChangedEventArgs>(Contact_UriChanged);
                     removeContactUri(data.Contact.Uri);
                 }
             }
@@ -403,15 +415,15 @@ namespace LyncWrapper
         {
             lock (m_LockObject)
             {
-                // An endpoint change takes priority; when both endpoints and the display name
-                // change at once, the name index is not updated.
-                if (e.ChangedContactInformation.Any(x => x == ContactInformationType.ContactEndpoints))
-                {
-                    Contact_EndPointChanged((Contact)sender);
-                }
-                else if (e.ChangedContactInformation.Any(x => x == ContactInformationType.DisplayName))//Bug 31088: Privileged BTN voice mail in the contact does no tupdate with network client
+                // A display-name change takes priority: re-adding the contact updates the name
+                // index and takes the endpoints anew as well.
+                if (e.ChangedContactInformation.Any(x => x == ContactInformationType.DisplayName))//Bug 31088: Privileged BTN voice mail in the contact does no tupdate with network client
                 {
                     Contact_ChangeInDisplayName((Contact)sender);
+                }
+                else if (e.ChangedContactInformation.Any(x => x == ContactInformationType.ContactEndpoints))
+                {
+                    Contact_EndPointChanged((Contact)sender);
                 }
             }
         }
@@ -474,11 +486,11 @@ namespace LyncWrapper
                         {
                             LyncLogger.logMessage(searchresults.Contacts.Count.ToString() + " found", MessageType.MESSAGE_DEBUG);
                             Contact lastContact = null;
+                            HashSet<string> seenUris = new HashSet<string>();
                             foreach (Contact contact in searchresults.Contacts)
                             {
-                                // Only a URI equal to the one just before it is skipped, so
-                                // duplicates that are not next to each other still come through.
-                                if (lastContact == null || (lastContact.Uri != contact.Uri && contact.Uri != ""))
+                                // A URI seen before in the results is skipped, wherever it stood.
+                                if (lastContact == null || (!seenUris.Contains(contact.Uri) && contact.Uri != ""))
                                 {
                                     // Only exact, case-sensitive display-name matches are kept.
                                     if (contact.GetContactInformation(ContactInformationType.DisplayName).ToString() == searchName)
@@ -488,6 +500,7 @@ namespace LyncWrapper
                                     }
                                 }
                                 lastContact = contact;
+                                seenUris.Add(contact.Uri);
                             }
                         }
                         else
