@@ -36,9 +36,8 @@ namespace LyncWrapper
             LyncLogger.logMessage("populateNumbers for: " + m_DisplayName, MessageType.MESSAGE_DEBUG);
             foreach (ContactEndpoint p in telephoneNumber)
             {
-                // Joined with ||, this condition is true for every endpoint type, so no type is
-                // filtered out here; only the "@" test below drops endpoints.
-                if (p.Type != ContactEndpointType.Invalid || p.Type != ContactEndpointType.Lync || p.Type != ContactEndpointType.VoiceMail)
+                // Invalid, Lync and voice mail endpoints are no numbers to call, and are skipped.
+                if (p.Type != ContactEndpointType.Invalid && p.Type != ContactEndpointType.Lync && p.Type != ContactEndpointType.VoiceMail)
                 {
                     String type = p.Type.ToString();
                     String telephoneNumber1 = p.Uri.ToString();
