@@ -62,8 +62,8 @@ namespace LyncWrapper
         private bool m_ready = false;       
 
         /// <summary>
-        /// Shared by the timer callback and the focus handler, which run on different threads and
-        /// both read and change the submenu state.
+        /// Shared by the timer callback, the focus handler and the invoke handler, which run on
+        /// different threads and all read and change the submenu state.
         /// </summary>
         private Object m_lockObj = new Object();
         private bool m_noSearchResults = false;
@@ -195,8 +195,9 @@ namespace LyncWrapper
         }
 
         /// <summary>
-        /// Detaches the click handler and stops the submenu thread; afterwards initSubmenuWindow
-        /// would create both again.
+        /// Stops the watcher, removes the automation handlers, detaches the click handler and stops
+        /// the submenu thread; afterwards initSubmenuWindow would create the submenu and its thread
+        /// again.
         /// </summary>
         public void unInitialize()
         {
@@ -208,6 +209,8 @@ namespace LyncWrapper
             try
             {
                 LyncLogger.logMessage("Submenu Handler Un-Initialize", MessageType.MESSAGE_DEBUG);               
+                m_ContextMenuCheckTimer.Dispose();
+                removeEventHandlers();
                 if (m_SubMenu != null)
                 {                    
                     m_SubMenu.phoneNumberSunMenuClicked -= new LyncSubMenu.phoneNumberClicked(numberClicked);
@@ -669,8 +672,8 @@ namespace LyncWrapper
                 List<string> dispNameFromSelectedItems = getSelectedContactsDisplayNameFromContactList(contactList);
                 if (dispNameFromSelectedItems.Count > 0)
                 {
-                    // This flag is only set when at least one entry is selected, so it keeps its
-                    // earlier value when nothing is selected.
+                    // This flag is only set when at least one entry is selected; otherwise it keeps
+                    // the false that prepareContactForSubmenu gave it for this menu.
                     m_multiItemsSelected = (dispNameFromSelectedItems.Count > 1);
                     if (m_multiItemsSelected)
                     {
@@ -733,12 +736,16 @@ namespace LyncWrapper
         {
             LyncLogger.logMessage("Call with Communciator Menu Item invoked", MessageType.MESSAGE_DEBUG ) ;
             // Only the invoke event sets the click flag and the timestamp that the watcher's
-            // two-second grace period is measured from.
-            if (e.EventId == (AutomationEvent)InvokePattern.InvokedEvent)
-            {                
-                m_submenuSourceEventClick = true;
-                m_prevTicketCount = DateTimeOffset.Now.Ticks;
-                showMenu();
+            // two-second grace period is measured from; the lock keeps a focus event from
+            // rebuilding the contacts meanwhile.
+            lock (m_lockObj)
+            {
+                if (e.EventId == (AutomationEvent)InvokePattern.InvokedEvent)
+                {                
+                    m_submenuSourceEventClick = true;
+                    m_prevTicketCount = DateTimeOffset.Now.Ticks;
+                    showMenu();
+                }
             }
            
         }
@@ -824,6 +831,7 @@ namespace LyncWrapper
         private void prepareContactForSubmenu(AutomationElement element)
         {
             m_noSearchResults = false;
+            m_multiItemsSelected = false;
             LyncLogger.logMessage("prepareContactForSubmenu ", MessageType.MESSAGE_TRACE);
             // Stops the watcher first so it cannot hide the menu while the contacts are being
             // rebuilt.

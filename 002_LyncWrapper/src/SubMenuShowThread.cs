@@ -32,10 +32,15 @@ namespace LyncWrapper
             {
                 if (m_menu != null)
                 {
-                    // Stop the message loop that's handling this thread. This kills the whole thing
-                    m_menu.BeginInvoke(new Action(() => System.Windows.Forms.Application.ExitThread()));
-                    m_menu.Close();
-                    m_menu.Dispose();
+                    // Close the menu on its own thread, then stop the message loop that's handling
+                    // that thread. This kills the whole thing
+                    LyncSubMenu menu = m_menu;
+                    m_menu.BeginInvoke(new Action(() =>
+                    {
+                        menu.Close();
+                        menu.Dispose();
+                        System.Windows.Forms.Application.ExitThread();
+                    }));
                     // Cleared so a second stopThread call does nothing.
                     m_menu = null;
                     LyncLogger.logMessage("Submenu thread stopped.", MessageType.MESSAGE_DEBUG);
