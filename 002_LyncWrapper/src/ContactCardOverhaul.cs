@@ -38,8 +38,6 @@ namespace LyncWrapper
 
         public LyncObserverThread(LyncProxy proxy, ConcurrentQueue<LyncObserverData> sq, AutoResetEvent signal)
         {
-            // This raises the priority of the thread that builds the object, not of a new thread.
-            Thread.CurrentThread.Priority = ThreadPriority.Highest;
             proxy_ = proxy;
             sq_ = sq;
             signal_ = signal;
@@ -48,8 +46,12 @@ namespace LyncWrapper
             callPresencesList_ = proxy_._forceCallPresencesList;
         }
 
+        /// <summary>
+        /// Runs on the observer's own thread, which it raises to the highest priority.
+        /// </summary>
         public void Start()
         {
+            Thread.CurrentThread.Priority = ThreadPriority.Highest;
         }
 
         public void Stop()
