@@ -27,6 +27,13 @@ namespace LyncTests
                 host.Expect("LyncConnected False");
                 host.Lync("start");
                 host.Expect("LyncConnected True");
+
+                // Disposed while it polls for Lync, the watcher ends without touching what
+                // Dispose released.
+                host.Lync("stop");
+                host.Expect("LyncConnected False");
+                host.Bridge.Dispose();
+                System.Threading.Thread.Sleep(1500);
             }
         }
 
