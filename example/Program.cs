@@ -94,7 +94,7 @@ namespace Example
                     bridge.SetLoggingLevel(parse<enMessageType>(words, 1));
                     break;
                 case "InitializeTranslatedStrings":
-                    std.gj map = new std.gj();
+                    std.map map = new std.map();
                     foreach (string pair in line.Substring(words[0].Length).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         string[] keyValue = pair.Split(new[] { '=' }, 2);

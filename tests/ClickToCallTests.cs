@@ -82,7 +82,7 @@ namespace LyncTests
         [Fact]
         public unsafe void TranslatedStringsChangeSubMenuTexts()
         {
-            std.gj strings = new std.gj();
+            std.map strings = new std.map();
             strings["WorkPhone"] = "Työ";
             m_Host.Bridge.InitializeTranslatedStrings(&strings);
             try

@@ -44,7 +44,7 @@ namespace LyncAdapter
             }
         }
 
-        public unsafe void InitializeTranslatedStrings(std.gj* translatedStrings)
+        public unsafe void InitializeTranslatedStrings(std.map* translatedStrings)
         {
             try
             {
@@ -153,7 +153,7 @@ namespace LyncAdapter
             }
         }
 
-        private unsafe Dictionary<string, string> convertMapToDictionary(std.gj* map)
+        private unsafe Dictionary<string, string> convertMapToDictionary(std.map* map)
         {
             return new Dictionary<string, string>(*map);
         }

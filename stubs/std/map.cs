@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace std
 {
-    public class gj : SortedDictionary<string, string>
+    public class map : SortedDictionary<string, string>
     {
     }
 }
