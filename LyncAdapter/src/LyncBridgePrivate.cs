@@ -62,7 +62,7 @@ namespace LyncAdapter
             {
                 // A non-null listener on the proxy marks it as initialized, so a second call,
                 // including the one made by Dispose, does nothing.
-                if ((object)m_LyncProxy.m_LyncListener != null)
+                if (m_LyncProxy.m_LyncListener != null)
                 {
                     m_LyncProxy.UnInitialize();
                     // The listener is cleared only after the proxy has shut down, so a failed
@@ -175,7 +175,7 @@ namespace LyncAdapter
                 }
                 finally
                 {
-                    ((IDisposable)m_LyncProxy).Dispose();
+                    m_LyncProxy.Dispose();
                 }
             }
             else

@@ -517,17 +517,16 @@ namespace LyncWrapper
                         LyncLogger.logMessage(string.Format("Lync saving: {0}", _ongoingMeeting.LyncBeforeCall), MessageType.MESSAGE_TRACE);
                     }
                     // Call and meeting presences are published as an activity id plus the fixed
-                    // availability number 6500; other states publish only the enum value cast to
-                    // int.
+                    // availability Busy; other states publish only the enum value cast to int.
                     changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.ActivityId, LyncPresenceHelper.phoneId()));
                     changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.Availability,
-                        6500));
+                        (int)ContactAvailability.Busy));
                 }
                 else if (presenceState == Availability.InMeeting)
                 {
                     LyncLogger.logMessage("Btbc InMeeting.", MessageType.MESSAGE_TRACE);
                     changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.ActivityId, LyncPresenceHelper.meetingId()));
-                    changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.Availability, 6500));
+                    changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.Availability, (int)ContactAvailability.Busy));
                 }
                 else
                 {
@@ -597,7 +596,7 @@ namespace LyncWrapper
                             newPresence = Availability.InMeeting;
                             LyncLogger.logMessage("Setting Lync client presence back to InMeeting.", MessageType.MESSAGE_INFO);
                             changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.ActivityId, LyncPresenceHelper.meetingId()));
-                            changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.Availability, 6500));
+                            changes.Add(new KeyValuePair<PublishableContactInformationType, object>(PublishableContactInformationType.Availability, (int)ContactAvailability.Busy));
                         }
                         else
                         {

@@ -740,7 +740,7 @@ namespace LyncWrapper
             // rebuilding the contacts meanwhile.
             lock (m_lockObj)
             {
-                if (e.EventId == (AutomationEvent)InvokePattern.InvokedEvent)
+                if (e.EventId == InvokePattern.InvokedEvent)
                 {                
                     m_submenuSourceEventClick = true;
                     m_prevTicketCount = DateTimeOffset.Now.Ticks;
