@@ -49,10 +49,10 @@ namespace LyncWrapper
                     {
                         // Everything from the first ";" on is dropped, so "tel:+123;ext=4" keeps
                         // only "tel:+123"; a ";" in first position is left in place.
-                        int questionIdx = telephoneNumber1.IndexOf(";");
-                        if (questionIdx > 0)
+                        int semicolonIdx = telephoneNumber1.IndexOf(";");
+                        if (semicolonIdx > 0)
                         {
-                            telephoneNumber1 = telephoneNumber1.Substring(0, questionIdx);
+                            telephoneNumber1 = telephoneNumber1.Substring(0, semicolonIdx);
                         }
                         // The string is lower-cased before "tel:" is removed, so "TEL:" is
                         // stripped as well.

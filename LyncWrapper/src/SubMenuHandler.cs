@@ -798,11 +798,11 @@ namespace LyncWrapper
             {
                 if (!m_moreButton.Current.IsOffscreen)
                 {                   
-                    AutomationElement itemOnMoreIsDispErr = getParentAs(m_moreButton, CONTACT_LIST_ITEM_CLASS_NAME);
-                    if (itemOnMoreIsDispErr != null)
+                    AutomationElement itemOnMoreButton = getParentAs(m_moreButton, CONTACT_LIST_ITEM_CLASS_NAME);
+                    if (itemOnMoreButton != null)
                     {
                         returnValue
-                            = getSelectedContactFromContactListItem(itemOnMoreIsDispErr);
+                            = getSelectedContactFromContactListItem(itemOnMoreButton);
                     }
                     else
                     {
@@ -841,7 +841,7 @@ namespace LyncWrapper
             // this preparation.
             m_LyncContextMenu = element;
 
-            string dispErr = "";
+            string dispName = "";
             m_contacts.Clear();
             hideMenu();
             LyncLogger.logMessage("Trying to get display name from parent of :"
@@ -852,7 +852,7 @@ namespace LyncWrapper
             AutomationElement parentElement = getTopLevelWindow(element);
             if (isThisChatWindow(parentElement))
             {
-                dispErr = getDisplayNameFromChatWind(parentElement);               
+                dispName = getDisplayNameFromChatWind(parentElement);               
             }            
             else
             {
@@ -861,9 +861,9 @@ namespace LyncWrapper
                 AutomationElement itemOnMoreClicked = getParentAs(element, CONTACT_LIST_ITEM_CLASS_NAME);
                 if (itemOnMoreClicked != null)
                 {
-                    dispErr = getSelectedContactFromContactListItem(itemOnMoreClicked);
+                    dispName = getSelectedContactFromContactListItem(itemOnMoreClicked);
                 }
-                if (dispErr == "")
+                if (dispName == "")
                 {
                     LyncLogger.logMessage("Could not get display name from parent of :"
                         + element.Current.Name + "(" + element.Current.ClassName + ")", MessageType.MESSAGE_TRACE);
@@ -872,32 +872,32 @@ namespace LyncWrapper
                     // below in the same call.
                     if (m_moreButton != null)
                     {
-                        dispErr = getDisplayNameFromMouserOverMoreButtonSource();                        
-                        LyncLogger.logMessage("Display name from more button while mouse over :" + dispErr, MessageType.MESSAGE_TRACE);
+                        dispName = getDisplayNameFromMouserOverMoreButtonSource();                        
+                        LyncLogger.logMessage("Display name from more button while mouse over :" + dispName, MessageType.MESSAGE_TRACE);
                     }
                     
 
                     if (m_moreButton == null)
                     {
-                        dispErr = getDisplayNameFromMainWindow();
-                        LyncLogger.logMessage("Display name from main window :" + dispErr, MessageType.MESSAGE_TRACE);
+                        dispName = getDisplayNameFromMainWindow();
+                        LyncLogger.logMessage("Display name from main window :" + dispName, MessageType.MESSAGE_TRACE);
                     }
                 }
             }
 
             // A blank name leaves m_contacts empty with m_noSearchResults false, which showMenu
             // logs as "No User Found".
-            if (dispErr.Trim().Length > 0)
+            if (dispName.Trim().Length > 0)
             {                
-                m_contacts = searchAndPrepareLyncContacts(dispErr);
+                m_contacts = searchAndPrepareLyncContacts(dispName);
                 if (m_contacts.Count == 0)
                 {
-                    LyncLogger.logMessage("Lync did not find any matching display name '" + dispErr + "', please try after sometime", MessageType.MESSAGE_INFO);
+                    LyncLogger.logMessage("Lync did not find any matching display name '" + dispName + "', please try after sometime", MessageType.MESSAGE_INFO);
                     m_noSearchResults = true;
                 }
                 else
                 {
-                    LyncLogger.logMessage("Lync found display name matching '" + dispErr + "' : " + m_contacts.Count, MessageType.MESSAGE_INFO);
+                    LyncLogger.logMessage("Lync found display name matching '" + dispName + "' : " + m_contacts.Count, MessageType.MESSAGE_INFO);
                 }
 
              }
