@@ -6,7 +6,7 @@ using Xunit;
 namespace LyncTests
 {
     /// <summary>
-    /// The jobs, through LyncBridgePrivate as the host uses it.
+    /// Connection, presence and logging, through LyncBridgePrivate as the host uses it.
     /// </summary>
     public class BridgeTests
     {

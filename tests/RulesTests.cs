@@ -8,7 +8,7 @@ using Xunit;
 namespace LyncTests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The presence, number and contact cache rules that the bridge rests on.
     /// </summary>
     public class RulesTests
     {
