@@ -111,7 +111,7 @@ namespace LyncAdapter
         {
             if (m_Listener != null)
             {
-                (*m_Listener).LyncConnected(connected);
+                m_Listener->LyncConnected(connected);
             }
         }
 
@@ -120,7 +120,7 @@ namespace LyncAdapter
             m_Availability = presenceState;
             if (m_Listener != null)
             {
-                (*m_Listener).PresenceChanged(presenceState);
+                m_Listener->PresenceChanged(presenceState);
             }
         }
 
@@ -128,7 +128,7 @@ namespace LyncAdapter
         {
             if (m_Listener != null)
             {
-                (*m_Listener).ContactFound(participant);
+                m_Listener->ContactFound(participant);
             }
         }
 
@@ -141,7 +141,7 @@ namespace LyncAdapter
         {
             if (m_Listener != null)
             {
-                (*m_Listener).LyncComException(exception);
+                m_Listener->LyncComException(exception);
             }
         }
 
@@ -149,7 +149,7 @@ namespace LyncAdapter
         {
             if (m_Listener != null)
             {
-                (*m_Listener).Message(text, type);
+                m_Listener->Message(text, type);
             }
         }
 
